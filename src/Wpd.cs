@@ -57,9 +57,11 @@ internal static class Wpd
 
     /// <summary>
     /// Throws if the CLSID is not registered; the cast fails if the object does not expose T.
+    /// Where the system has no class for it (no COM off Windows), this program's class with that GUID serves.
     /// </summary>
     public static T Create<T>(Guid clsid) =>
-        (T)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid))!;
+        (T)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid)
+            ?? Array.Find(typeof(Wpd).Assembly.GetTypes(), t => t.GUID == clsid)!)!;
 
     public static IPortableDeviceValues Values() => Create<IPortableDeviceValues>(CLSID_Values);
 }
