@@ -49,12 +49,47 @@ public class ProgramTests
         Assert.Equal(4, json.GetProperty("devices").GetInt32());
     }
 
-    [Fact]
-    public void AnUnknownCommandGivesTheUsageError()
+    [Theory]
+    [InlineData("bogus", 2, "usage: list | read <index> | selftest")]
+    [InlineData("read 9", 1, "That camera is no longer connected.")]
+    public void ErrorsAreAnsweredWithTheirExitCode(string args, int expectedExit, string error)
     {
-        var (exit, json) = Run("bogus");
+        var (exit, json) = Run(args.Split(' '));
 
-        Assert.Equal(2, exit);
-        Assert.Equal("usage: list | read <index> | selftest", S(json, "error"));
+        Assert.Equal(expectedExit, exit);
+        Assert.False(json.GetProperty("ok").GetBoolean());
+        Assert.Equal(error, S(json, "error"));
+    }
+
+    [Theory]
+    [InlineData(0, "Canon Inc.", "Canon EOS 5D Mark IV", "012345678901", "3-1.0.4", 48213L, "Canon EOS 0xD1AC ShutterCounter", null)]
+    [InlineData(1, "Canon Inc.", "Canon EOS R6", "103029000412", "3-1.8.1", null, null, "This Canon model does not share")]
+    [InlineData(2, "Fujifilm", "X-T4", "0A1B2C3D4E", "1.60", 20012L, "Fujifilm 0xD310 TotalShotCount", null)]
+    [InlineData(3, "Nikon Corporation", "D7500", "3001234", "V1.20", null, null, "Reading the count over USB works for Canon EOS and Fujifilm")]
+    public void ReadGivesTheCountOrWhyThereIsNone(int index, string make, string model, string serial, string firmware,
+        long? count, string? method, string? message)
+    {
+        var (exit, json) = Run("read", index.ToString());
+
+        Assert.Equal(0, exit);
+        Assert.Equal(count != null, json.GetProperty("ok").GetBoolean());
+        Assert.Equal((make, model, serial, firmware), (S(json, "make"), S(json, "model"), S(json, "serial"), S(json, "firmware")));
+        var c = json.GetProperty("count");
+        Assert.Equal(count, c.ValueKind == JsonValueKind.Null ? null : c.GetInt64());
+        Assert.Equal(method, json.GetProperty("method").GetString());
+        if (message == null) Assert.Equal(JsonValueKind.Null, json.GetProperty("message").ValueKind);
+        else Assert.StartsWith(message, S(json, "message"));
+    }
+
+    [Fact]
+    public void DumpGivesTheEventPropertiesAndTheHits()
+    {
+        var (exit, json) = Run("dump", "0");
+
+        Assert.Equal(0, exit);
+        var props = json.GetProperty("props");
+        Assert.Equal("size 4: 48213", S(props, "0xD1AC"));
+        Assert.Equal("size 4: 51002", S(props, "0xD167"));
+        Assert.Contains(json.GetProperty("hits").EnumerateArray(), h => h.GetString()!.EndsWith(": 48213"));
     }
 }
