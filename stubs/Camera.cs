@@ -35,6 +35,7 @@ internal class Camera
 
     public static Camera Find(List<Camera> cameras, string id) =>
         cameras.Find(c => c.Id == id) ?? throw new COMException($"No device {id} is attached.", unchecked((int)0x80070490));
+
     private static ushort Code(string hex) => Convert.ToUInt16(hex, 16);
 
     private bool Holds(uint code, out uint value)
