@@ -86,37 +86,42 @@ internal class PtpDevice : IDisposable
         try { r.GetUnsignedLargeIntegerValue(ref Wpd.TotalSize, out total); } catch { /* not reported up front */ }
 
         var all = new List<byte>();
-        while ((ulong)all.Count < total)
+        try
         {
-            // Each request is capped at 256 KiB; e.g. 600000 bytes take three reads of 262144,
-            // 262144 and 75712.
-            uint want = (uint)Math.Min(total - (ulong)all.Count, 256 * 1024);
-            var d = Command(Wpd.CMD_READ_DATA);
-            d.SetStringValue(ref Wpd.Context, ctx);
-            d.SetUnsignedIntegerValue(ref Wpd.BytesToRead, want);
-            // A buffer of the wanted size is supplied in the request for the driver to fill.
-            d.SetBufferValue(ref Wpd.Data, new byte[want], want);
+            while ((ulong)all.Count < total)
+            {
+                // Each request is capped at 256 KiB; e.g. 600000 bytes take three reads of 262144,
+                // 262144 and 75712.
+                uint want = (uint)Math.Min(total - (ulong)all.Count, 256 * 1024);
+                var d = Command(Wpd.CMD_READ_DATA);
+                d.SetStringValue(ref Wpd.Context, ctx);
+                d.SetUnsignedIntegerValue(ref Wpd.BytesToRead, want);
+                // A buffer of the wanted size is supplied in the request for the driver to fill.
+                d.SetBufferValue(ref Wpd.Data, new byte[want], want);
 
-            var res = Send(d);
-            uint got = 0;
-            try { res.GetUnsignedIntegerValue(ref Wpd.BytesRead, out got); } catch { }
-            res.GetBufferValue(ref Wpd.Data, out nint ptr, out uint cb);
-            // BytesRead is trusted when present and clamped to the returned buffer, so a larger
-            // reported count never over-reads.
-            var chunk = new byte[got == 0 ? cb : Math.Min(got, cb)];
-            Marshal.Copy(ptr, chunk, 0, chunk.Length);
-            Marshal.FreeCoTaskMem(ptr);
-            // A zero-length chunk ends the loop, so a device returning nothing cannot make it spin
-            // forever.
-            if (chunk.Length == 0) break;
-            all.AddRange(chunk);
+                var res = Send(d);
+                uint got = 0;
+                try { res.GetUnsignedIntegerValue(ref Wpd.BytesRead, out got); } catch { }
+                res.GetBufferValue(ref Wpd.Data, out nint ptr, out uint cb);
+                // BytesRead is trusted when present and clamped to the returned buffer, so a larger
+                // reported count never over-reads.
+                var chunk = new byte[got == 0 ? cb : Math.Min(got, cb)];
+                Marshal.Copy(ptr, chunk, 0, chunk.Length);
+                Marshal.FreeCoTaskMem(ptr);
+                // A zero-length chunk ends the loop, so a device returning nothing cannot make it spin
+                // forever.
+                if (chunk.Length == 0) break;
+                all.AddRange(chunk);
+            }
         }
-
-        // The end command must be sent even after a short read, otherwise the next exchange on
-        // this device cannot start.
-        var end = Command(Wpd.CMD_END);
-        end.SetStringValue(ref Wpd.Context, ctx);
-        Send(end).GetUnsignedIntegerValue(ref Wpd.RespCode, out resp);
+        finally
+        {
+            // The end command must be sent even after a short or failed read, otherwise the next
+            // exchange on this device cannot start.
+            var end = Command(Wpd.CMD_END);
+            end.SetStringValue(ref Wpd.Context, ctx);
+            Send(end).GetUnsignedIntegerValue(ref Wpd.RespCode, out resp);
+        }
         Log.Add($"op 0x{op:X4} -> 0x{resp:X4}, {all.Count} bytes");
         return all.ToArray();
     }
