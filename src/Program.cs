@@ -115,7 +115,7 @@ internal static class Program
                     for (int p = off + 8; p + 4 <= off + size; p += 2)
                     {
                         uint v = BitConverter.ToUInt32(ev, p);
-                        if ((long)v >= min && v <= max)
+                        if (v >= min && v <= max)
                             hits.Add($"event 0x{code:X4} prop 0x{(size >= 12 ? BitConverter.ToUInt32(ev, off + 8) : 0):X4} +{p - off}: {v}");
                     }
                     off += (int)size;
